@@ -74,7 +74,6 @@ namespace RotatorFWUpdate.Tests
                             Controls(box).OfType<ComboBox>().ElementAt(1).Text = file;
                             Controls(box).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
                         }
-                        else answered.Remove(box);
                     }
                 };
                 timer.Start();
