@@ -132,7 +132,7 @@ namespace RotatorFWUpdate
                 }
                 catch (Exception)
                 {
-
+                    throw;
                 }
             
             return new Version("0.0.0");
@@ -147,6 +147,13 @@ namespace RotatorFWUpdate
 
         void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                fileIsDownloading = false;
+                DownloadingLBL.Text = "Download Failed!";
+                System.Windows.Forms.MessageBox.Show("Firmware Auto-Download Error: " + e.Error.Message);
+                return;
+            }
             HexFilePathTB.Text = "(temporary location)/" + hexFileName;
             HexFilePathTB.Font = new Font(this.Font, FontStyle.Italic);
             fileIsDownloading = false;
@@ -198,13 +205,14 @@ namespace RotatorFWUpdate
                 if (CurrentFirmwareVersion.CompareTo(latestVersion) >= 0)
                 {
                     var rslt = MessageBox.Show("The firmware you have currently installed is already the latest version. Are you sure you want to continue?", "Warning", MessageBoxButtons.YesNo);
-                    if (rslt == System.Windows.Forms.DialogResult.No) this.Close();
+                    if (rslt == System.Windows.Forms.DialogResult.No) { this.Close(); return; }
                 }
             }
             catch (Exception ex)
             {
                 EventLogger.LogMessage("Firmware upgrade error: " + ex.ToString() + " " + ex.Message, TraceLevel.Error);
                 System.Windows.Forms.MessageBox.Show("Firmware Version Check Error: " + ex.Message);
+                return;
             }
             finally
             {
@@ -229,7 +237,8 @@ namespace RotatorFWUpdate
                     WebRequest webRequest = WebRequest.Create(hexFileSourcePath);
                     webRequest.Method = "HEAD";
                     webRequest.Credentials = CredentialCache.DefaultCredentials;
-                    if (((HttpWebResponse)webRequest.GetResponse()).StatusCode != HttpStatusCode.OK)
+                    using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
+                    if (response.StatusCode != HttpStatusCode.OK)
                     {
                         throw new System.ApplicationException();
                     }
@@ -240,6 +249,7 @@ namespace RotatorFWUpdate
                     MessageBox.Show("The auto-download file could not be found on the web server. Please contact Jalrobex/Starlight technical support for the most recent hex file.", "Download Not Found");
 
                     this.Close();
+                    return;
                 }
 
                 webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(webClient_DownloadFileCompleted);
@@ -264,12 +274,12 @@ namespace RotatorFWUpdate
 
         private void UploadNowBtn_Click(object sender, EventArgs e)
         {
-            uploadInProgress = true;
             if (HexFilePathTB.Text.Length == 0)
             {
                 MessageBox.Show("You must select the path to the desired Hex file in order to perform upload.", "File Path Error");
                 return;
             }
+            uploadInProgress = true;
 
             bool HexWriteSuccess = false;
 
@@ -615,15 +625,18 @@ namespace RotatorFWUpdate
                         port.Close();
                     }
 
+                    MessageBox.Show("Reset complete.");
+                    Close();
 
 
-
+                }
+                catch (Exception ex)
+                {
+                    System.Windows.Forms.MessageBox.Show("An error occurred during factory reset. " + ex.Message, "Error");
                 }
                 finally
                 {
                     this.UseWaitCursor = false;
-                    MessageBox.Show("Reset complete.");
-                    Close();
                 }
             }
             

@@ -22,6 +22,7 @@ namespace RotatorFWUpdate
 
         static void AllThreadException(object sender, ThreadExceptionEventArgs e)
         {
+            MessageBox.Show("An unexpected error occurred. " + e.Exception.Message, "Error");
         }
         static void AllUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {

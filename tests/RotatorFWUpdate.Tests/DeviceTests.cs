@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -10,14 +11,15 @@ namespace RotatorFWUpdate.Tests
         readonly string folder = Ui.NewFolder();
 
         [Fact]
-        public void LoadShowsTheInstalledVersionOrZeroWithNothingAtThePort()
+        public void LoadShowsTheInstalledVersionOrWarnsWithNothingAtThePort()
         {
             string port = Path.Combine(folder, "ttyRotator");
             using (StandIn.Device(port))
             using (var form = Ui.Open(port, Ui.NoServer))
                 Assert.Equal("2.1.0", Ui.Get<Label>(form, "CurrentFirmLBL").Text);
-            using (var form = Ui.Open(Path.Combine(folder, "none"), Ui.NoServer))
-                Assert.Equal("0.0.0", Ui.Get<Label>(form, "CurrentFirmLBL").Text);
+            var shown = new List<string>();
+            using (Ui.Open(Path.Combine(folder, "none"), Ui.NoServer, shown))
+                Assert.StartsWith("Unable to Connect:", Assert.Single(shown));
         }
 
         [Fact]
@@ -58,7 +60,7 @@ namespace RotatorFWUpdate.Tests
         }
 
         [Fact]
-        public void FactoryResetSendsTheThreeResetCommandsAndCloses()
+        public void FactoryResetSendsTheThreeResetCommandsAndClosesOrShowsWhyItCannot()
         {
             string port = Path.Combine(folder, "ttyRotator");
             using (var device = StandIn.Device(port))
@@ -70,6 +72,11 @@ namespace RotatorFWUpdate.Tests
                 Assert.True(form.IsDisposed);
                 Assert.Equal(new[] { "command <F123RESETF>", "command <R123RESETR>", "command <H123RESETH>" },
                     device.Output.Where(l => l.Contains("RESET")));
+            }
+            using (var form = Ui.Open(Path.Combine(folder, "none"), Ui.NoServer))
+            {
+                Assert.StartsWith("Error: An error occurred during factory reset.", Ui.Click(form, "FactoryReset").Last());
+                Assert.True(form.Visible);
             }
         }
     }

@@ -23,11 +23,11 @@ namespace RotatorFWUpdate.Tests
                 timer.Tick += delegate
                 {
                     window = Application.OpenForms.OfType<Firmware_Upgrade_Assistant>().FirstOrDefault();
-                    if (window == null || !window.Visible) return;
+                    if (window == null || !window.Visible || Application.OpenForms.Count > 1) return;
                     timer.Stop();
                     label = Ui.Get<Label>(window, "label5").Text;
                     ports = Ui.Get<ComboBox>(window, "comboBoxCOMPort").Items.Cast<object>().ToArray();
-                    window.Close();
+                    window.BeginInvoke((MethodInvoker)Application.Exit);
                 };
                 timer.Start();
                 typeof(Firmware_Upgrade_Assistant).Assembly.EntryPoint.Invoke(null, null);

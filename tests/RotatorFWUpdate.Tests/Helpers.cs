@@ -37,13 +37,16 @@ namespace RotatorFWUpdate.Tests
             return folder;
         }
 
-        /// <summary>The form as the program opens it, with the user's port and the version list at versionUrl.</summary>
-        public static Firmware_Upgrade_Assistant Open(string port, string versionUrl)
+        /// <summary>
+        /// The form as the program opens it, with the user's port and the version list at versionUrl;
+        /// the boxes it shows on the way are added to shown.
+        /// </summary>
+        public static Firmware_Upgrade_Assistant Open(string port, string versionUrl, List<string> shown = null)
         {
             Settings["VersionInfoURL"] = versionUrl;
             var form = new Firmware_Upgrade_Assistant();
             Get<ComboBox>(form, "comboBoxCOMPort").Text = port;
-            Answer(form.Show);
+            (shown ?? new List<string>()).AddRange(Answer(form.Show));
             return form;
         }
 
@@ -123,14 +126,14 @@ namespace RotatorFWUpdate.Tests
             return device;
         }
 
-        /// <summary>The web server stand-in serving folder; url is its address.</summary>
-        public static StandIn Server(string folder, out string url)
+        /// <summary>The web server stand-in, or the given python3 program in its place, serving folder; url is its address.</summary>
+        public static StandIn Server(string folder, out string url, string program = "-m http.server")
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var server = new StandIn("-m http.server " + port + " --bind 127.0.0.1 --directory " + folder);
+            var server = new StandIn(program + " " + port + " --bind 127.0.0.1 --directory " + folder);
             url = "http://127.0.0.1:" + port + "/";
             Ui.Until(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } });
             return server;

@@ -11,9 +11,9 @@ namespace RotatorFWUpdate.Tests
         readonly string folder = Ui.NewFolder();
 
         // Serves a version list with the entries given, {0} standing for the server's address, and the hex file.
-        StandIn Serve(string entries, out string url)
+        StandIn Serve(string entries, out string url, string program = "-m http.server")
         {
-            var server = StandIn.Server(folder, out url);
+            var server = StandIn.Server(folder, out url, program);
             File.WriteAllText(Path.Combine(folder, "versions.xml"), "<versions>" + string.Format(entries, url) + "</versions>");
             File.WriteAllText(Path.Combine(folder, "Rotator_V2.2.0.hex"), Ui.Hex);
             url += "versions.xml";
@@ -25,9 +25,10 @@ namespace RotatorFWUpdate.Tests
         [Fact]
         public void LoadShowsTheLatestVersionFromTheList()
         {
-            string url;
+            string url, port = Path.Combine(folder, "ttyRotator");
             using (Serve(Latest, out url))
-            using (var form = Ui.Open(Path.Combine(folder, "none"), url))
+            using (StandIn.Device(port))
+            using (var form = Ui.Open(port, url))
                 Assert.Equal("2.2.0", Ui.Get<Label>(form, "NewFirmLBL").Text);
         }
 
@@ -65,6 +66,39 @@ namespace RotatorFWUpdate.Tests
                         Assert.False(Ui.Get<Label>(form, "DownloadingLBL").Visible);
                         Assert.False(Ui.Get<Button>(form, "UploadNowBtn").Enabled);
                     }
+        }
+
+        // A web server that answers HEAD for a hex file but fails each GET of it.
+        const string FailingServer = "import functools, http.server, sys\n" +
+            "class Handler(http.server.SimpleHTTPRequestHandler):\n" +
+            "    def do_GET(self):\n" +
+            "        if self.path.endswith('.hex'): self.send_error(500)\n" +
+            "        else: super().do_GET()\n" +
+            "http.server.ThreadingHTTPServer(('127.0.0.1', int(sys.argv[1])), functools.partial(Handler, directory=sys.argv[5])).serve_forever()\n";
+
+        [Fact]
+        public void AutoDownloadOfAMissingOrFailedFileShowsWhyAndEnablesNoUpload()
+        {
+            string url, none = Path.Combine(folder, "none"), program = Path.Combine(folder, "failing.py");
+            File.WriteAllText(program, FailingServer);
+            using (Serve(Latest.Replace("Rotator_", "Missing_"), out url))
+            using (var form = Ui.Open(none, url))
+            {
+                Assert.StartsWith("Download Not Found:", Assert.Single(Ui.Click(form, "AutoDownloadBtn")));
+                Assert.True(form.IsDisposed);
+                Assert.False(Ui.Get<bool>(form, "fileIsDownloading"));
+            }
+            using (Serve(Latest, out url, program))
+            using (var form = Ui.Open(none, url))
+            {
+                var shown = Ui.Answer(() =>
+                {
+                    Ui.Get<Button>(form, "AutoDownloadBtn").PerformClick();
+                    Ui.Until(() => !Ui.Get<bool>(form, "fileIsDownloading"));
+                });
+                Assert.StartsWith(": Firmware Auto-Download Error:", Assert.Single(shown));
+                Assert.False(Ui.Get<Button>(form, "UploadNowBtn").Enabled);
+            }
         }
     }
 }
