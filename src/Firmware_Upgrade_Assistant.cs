@@ -126,9 +126,7 @@ namespace RotatorFWUpdate
                         if (guard++ > 12) break;
                     }
 
-                    Version V = new Version( res.Split('=')[1] + ".0" ); // The ".0" is to get the nominal major.minor.revision format
-
-                    return V;
+                    return new Version( res.Split('=')[1] + ".0" ); // The ".0" is to get the nominal major.minor.revision format
                 }
                 catch (Exception)
                 {
